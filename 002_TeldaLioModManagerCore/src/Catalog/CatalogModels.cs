@@ -31,34 +31,3 @@ public enum ScanStatus
     Malicious,
     Error,
 }
-
-/// <summary>
-/// One concrete release of a mod and the files that ship with it.
-/// </summary>
-public record CatalogVersion(
-    string Version,                       // e.g. "1.3.0"
-    string? GameVersion,                  // e.g. "2018.09.21"
-    DateTimeOffset? ReleaseDate,
-    IReadOnlyList<CatalogFile> Files      // the downloads behind this version
-);
-
-/// <summary>
-/// A mod as shown in CATALOG / INSTALLED / INSPECTOR / game cards.
-/// </summary>
-public record CatalogMod(
-    Guid Id,
-    string Slug,
-    string DisplayName,
-    string Description,                          // short summary
-    string? IconUrl,
-    string Version,                              // latest version string (e.g. "1.3.0")
-    DateTimeOffset? ReleaseDate,                 // latest version's ReleaseDate
-    IReadOnlyList<CatalogVersion> Versions,      // version history
-    string Author,                               // Author.Handle
-    string LongDescription,
-    ModCategory Category,
-    ScanStatus Scan,
-    double Rating,                               // aggregate 0.0–5.0
-    int RatingCount,
-    long DownloadCount
-);

@@ -38,62 +38,62 @@ public sealed class MockCatalogService : ICatalogService
     private static IReadOnlyList<CatalogMod> Build() => new[]
     {
         new CatalogMod(
-            Id: Guid.NewGuid(), Slug: "tilt-turn", DisplayName: "Tilt Turn (Air / Ground)",
-            Description: "Head-tilt turning for players without full-body tracking.", IconUrl: null,
-            Version: "1.3.0", ReleaseDate: DateTimeOffset.UnixEpoch.AddDays(2100),
+            Id: Guid.NewGuid(), Slug: "tilt-turn", Name: "Tilt Turn (Air / Ground)",
+            Summary: "Head-tilt turning for players without full-body tracking.", IconUrl: null,
+            LatestVersion: "1.3.0", UpdatedUtc: DateTimeOffset.UnixEpoch.AddDays(2100),
             Versions: new[]
             {
                 Version("1.3.0", "2018.09.21", "TiltTurn.dll", InstallTarget.Plugins, 24_576),
                 Version("1.2.0", "2018.09.21", "TiltTurn.dll", InstallTarget.Plugins, 23_000),
             },
             Author: "skyhopper",
-            LongDescription: "Tilt your head to steer the hoverboard — great for seated/standing play without trackers.",
-            Category: ModCategory.Patch, Scan: ScanStatus.Clean,
-            Rating: 4.6, RatingCount: 38, DownloadCount: 12_400),
+            Description: "Tilt your head to steer the hoverboard — great for seated/standing play without trackers.",
+            Category: ModCategory.Patch, ScanStatus: ScanStatus.Clean,
+            AverageRating: 4.6, ReviewCount: 38, DownloadCount: 12_400),
 
         new CatalogMod(
-            Id: Guid.NewGuid(), Slug: "fall-damage-bad-mkay", DisplayName: "Fall Damage Bad Mkay?",
-            Description: "Auto-respawn instead of a shattered-screen death.", IconUrl: null,
-            Version: "2.0.1", ReleaseDate: DateTimeOffset.UnixEpoch.AddDays(2090),
+            Id: Guid.NewGuid(), Slug: "fall-damage-bad-mkay", Name: "Fall Damage Bad Mkay?",
+            Summary: "Auto-respawn instead of a shattered-screen death.", IconUrl: null,
+            LatestVersion: "2.0.1", UpdatedUtc: DateTimeOffset.UnixEpoch.AddDays(2090),
             Versions: new[]
             {
                 Version("2.0.1", "2018.09.21", "NoFallDamage.dll", InstallTarget.Plugins, 18_000),
             },
             Author: "mkayDev",
-            LongDescription: "Removes the fall-death screen and respawns you cleanly at the last checkpoint.",
-            Category: ModCategory.Patch, Scan: ScanStatus.Clean,
-            Rating: 4.8, RatingCount: 51, DownloadCount: 20_900),
+            Description: "Removes the fall-death screen and respawns you cleanly at the last checkpoint.",
+            Category: ModCategory.Patch, ScanStatus: ScanStatus.Clean,
+            AverageRating: 4.8, ReviewCount: 51, DownloadCount: 20_900),
 
         new CatalogMod(
-            Id: Guid.NewGuid(), Slug: "voice-lag-reduce", DisplayName: "Voice Mute / Lag Reduce",
-            Description: "Toggle in-game voice and fix a high-CPU bug.", IconUrl: null,
-            Version: "1.1.0", ReleaseDate: DateTimeOffset.UnixEpoch.AddDays(1950),
+            Id: Guid.NewGuid(), Slug: "voice-lag-reduce", Name: "Voice Mute / Lag Reduce",
+            Summary: "Toggle in-game voice and fix a high-CPU bug.", IconUrl: null,
+            LatestVersion: "1.1.0", UpdatedUtc: DateTimeOffset.UnixEpoch.AddDays(1950),
             Versions: new[]
             {
                 Version("1.1.0", "2018.09.21", "VoiceToggle.dll", InstallTarget.Plugins, 21_000),
             },
             Author: "perfnerd",
-            LongDescription: "Mutes voice chatter and patches a hot loop that spiked CPU on some machines.",
-            Category: ModCategory.Utility, Scan: ScanStatus.Clean,
-            Rating: 4.2, RatingCount: 17, DownloadCount: 6_300),
+            Description: "Mutes voice chatter and patches a hot loop that spiked CPU on some machines.",
+            Category: ModCategory.Utility, ScanStatus: ScanStatus.Clean,
+            AverageRating: 4.2, ReviewCount: 17, DownloadCount: 6_300),
 
         new CatalogMod(
-            Id: Guid.NewGuid(), Slug: "modifier-unlock", DisplayName: "Modifier Unlock",
-            Description: "Unlock all gameplay modifiers from the start.", IconUrl: null,
-            Version: "1.0.0", ReleaseDate: DateTimeOffset.UnixEpoch.AddDays(1800),
+            Id: Guid.NewGuid(), Slug: "modifier-unlock", Name: "Modifier Unlock",
+            Summary: "Unlock all gameplay modifiers from the start.", IconUrl: null,
+            LatestVersion: "1.0.0", UpdatedUtc: DateTimeOffset.UnixEpoch.AddDays(1800),
             Versions: new[]
             {
                 Version("1.0.0", "2018.09.21", "ModifierUnlock.dll", InstallTarget.Plugins, 16_000),
             },
             Author: "unlockr",
-            LongDescription: "Unlocks the modifier menu. Delete the mod and your collection progress returns to normal.",
-            Category: ModCategory.Cheat, Scan: ScanStatus.Suspicious,
-            Rating: 3.9, RatingCount: 22, DownloadCount: 8_800),
+            Description: "Unlocks the modifier menu. Delete the mod and your collection progress returns to normal.",
+            Category: ModCategory.Cheat, ScanStatus: ScanStatus.Suspicious,
+            AverageRating: 3.9, ReviewCount: 22, DownloadCount: 8_800),
 
         new CatalogMod(
-            Id: Guid.NewGuid(), Slug: "new-york-city", DisplayName: "New York City",
-            Description: "Swing around an (untextured) Manhattan.", IconUrl: null,
-            Version: "0.9.0", ReleaseDate: DateTimeOffset.UnixEpoch.AddDays(1700),
+            Id: Guid.NewGuid(), Slug: "new-york-city", Name: "New York City",
+            Summary: "Swing around an (untextured) Manhattan.", IconUrl: null,
+            LatestVersion: "0.9.0", UpdatedUtc: DateTimeOffset.UnixEpoch.AddDays(1700),
             Versions: new[]
             {
                 Version("0.9.0", "2018.09.21", "NYCPlugin.dll", InstallTarget.Plugins, 40_000),
@@ -101,21 +101,21 @@ public sealed class MockCatalogService : ICatalogService
                         InstallTarget.StreamingAssets, 88_000_000),
             },
             Author: "mapmaker",
-            LongDescription: "A Manhattan-inspired traversal map. Ships an AssetBundle — placement is guided.",
-            Category: ModCategory.Map, Scan: ScanStatus.Clean,
-            Rating: 4.5, RatingCount: 12, DownloadCount: 3_100),
+            Description: "A Manhattan-inspired traversal map. Ships an AssetBundle — placement is guided.",
+            Category: ModCategory.Map, ScanStatus: ScanStatus.Clean,
+            AverageRating: 4.5, ReviewCount: 12, DownloadCount: 3_100),
 
         new CatalogMod(
-            Id: Guid.NewGuid(), Slug: "hook-island-expert", DisplayName: "Hook Island: Expert Mode",
-            Description: "A harder traversal variant of Hook Island.", IconUrl: null,
-            Version: "1.2.0", ReleaseDate: DateTimeOffset.UnixEpoch.AddDays(1600),
+            Id: Guid.NewGuid(), Slug: "hook-island-expert", Name: "Hook Island: Expert Mode",
+            Summary: "A harder traversal variant of Hook Island.", IconUrl: null,
+            LatestVersion: "1.2.0", UpdatedUtc: DateTimeOffset.UnixEpoch.AddDays(1600),
             Versions: new[]
             {
                 Version("1.2.0", "2018.09.21", "HookIslandExpert.dll", InstallTarget.Plugins, 35_000),
             },
             Author: "grapplepro",
-            LongDescription: "Tightens the traversal challenge for experienced grapplers.",
-            Category: ModCategory.Map, Scan: ScanStatus.Clean,
-            Rating: 4.7, RatingCount: 9, DownloadCount: 2_400),
+            Description: "Tightens the traversal challenge for experienced grapplers.",
+            Category: ModCategory.Map, ScanStatus: ScanStatus.Clean,
+            AverageRating: 4.7, ReviewCount: 9, DownloadCount: 2_400),
     };
 }

@@ -40,3 +40,23 @@ public enum InstallDecision
     Confirm,
     Block,
 }
+
+/// <summary>The install gate's answer for a scan status, with the one sentence shown to the user.</summary>
+public sealed record SafetyVerdict(InstallDecision Decision, string Reason);
+
+/// <summary>Maps a catalog scan status to an install decision.</summary>
+public static class InstallSafety
+{
+    /// <summary>
+    /// Only a Clean verdict installs without asking; a Malicious one never installs; anything
+    /// unfinished or doubtful needs the user's consent.
+    /// </summary>
+    public static SafetyVerdict Evaluate(ScanStatus status) => status switch
+    {
+        ScanStatus.Clean => new(InstallDecision.Allow, "The malware scan found nothing harmful in this mod."),
+        ScanStatus.Malicious => new(InstallDecision.Block, "The malware scan flagged this mod as malicious, so it cannot be installed."),
+        ScanStatus.Suspicious => new(InstallDecision.Confirm, "The malware scan found suspicious behaviour in this mod; install it only if you trust its author."),
+        ScanStatus.Error => new(InstallDecision.Confirm, "The malware scan could not check this mod; install it only if you trust its author."),
+        _ => new(InstallDecision.Confirm, "This mod has not finished its malware scan yet; install it only if you trust its author."),
+    };
+}

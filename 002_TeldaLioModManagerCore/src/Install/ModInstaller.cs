@@ -136,7 +136,7 @@ public sealed class ModInstaller : IInstaller
         // version with no files records Guid.Empty and an empty digest.
         CatalogFile? identityFile = resolved.Files.Count > 0 ? resolved.Files[0] : null;
         InstalledMod installed = new(
-            ModSlug: mod.Slug,
+            Slug: mod.Slug,
             Version: resolved.Version,
             FileId: identityFile?.FileId ?? Guid.Empty,
             Sha256: identityFile?.Sha256 ?? string.Empty,

@@ -19,4 +19,8 @@ public record ModUpdate(
     string DisplayName,
     string? IconUrl,
     IReadOnlyList<SemanticVersion> Available   // newer versions, oldest-first
-);
+)
+{
+    /// <summary>The newest of <see cref="Available"/>.</summary>
+    public SemanticVersion LatestVersion => Available.Max()!;
+}
