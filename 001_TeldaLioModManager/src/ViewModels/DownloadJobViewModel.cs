@@ -46,12 +46,11 @@ public partial class DownloadJobViewModel : ViewModelBase
     /// <summary>Drives UI text + color: Downloading / Installed / Failed / Cancelled / etc.</summary>
     [NotifyPropertyChangedFor(
         nameof(StatusText), nameof(IsActive), nameof(IsIndeterminate),
-        nameof(ShowProgressBar), nameof(StatusBrush))]
+        nameof(ShowProgressBar), nameof(StatusBrush), nameof(HasError))]
     [ObservableProperty] private DownloadStatus _status;
 
     /// <summary>
-    /// HasError also depends on Status, which does not notify it, so Fail sets ErrorMessage before
-    /// Status to keep the error line current.
+    /// HasError depends on both ErrorMessage and Status, so a change to either notifies it.
     /// </summary>
     [NotifyPropertyChangedFor(nameof(HasError))]
     [ObservableProperty] private string? _errorMessage;
@@ -65,7 +64,7 @@ public partial class DownloadJobViewModel : ViewModelBase
         DownloadStatus.Downloading => "Downloading…",
         DownloadStatus.Verifying => "Verifying…",
         DownloadStatus.Installing => "Installing…",
-        DownloadStatus.Done => "Installed",
+        DownloadStatus.Completed => "Installed",
         DownloadStatus.Cancelled => "Cancelled",
         DownloadStatus.Failed => "Failed",
         _ => string.Empty,
@@ -93,7 +92,7 @@ public partial class DownloadJobViewModel : ViewModelBase
     /// enum-to-color converter.</summary>
     public IBrush StatusBrush => Status switch
     {
-        DownloadStatus.Done => new SolidColorBrush(Color.Parse("#22C55E")),
+        DownloadStatus.Completed => new SolidColorBrush(Color.Parse("#22C55E")),
         DownloadStatus.Failed => new SolidColorBrush(Color.Parse("#EF4444")),
         DownloadStatus.Cancelled => new SolidColorBrush(Color.Parse("#9AA3B2")),
         _ => new SolidColorBrush(Color.Parse("#00C2FF")),

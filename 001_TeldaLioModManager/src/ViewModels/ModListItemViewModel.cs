@@ -81,22 +81,22 @@ public partial class ModListItemViewModel : ViewModelBase
 
     public string ScanText => Mod.ScanStatus switch
     {
-        ScanStatus.Safe => "Safe",
+        ScanStatus.Clean => "Safe",
         ScanStatus.Suspicious => "Suspicious",
-        ScanStatus.Unsafe => "Unsafe",
+        ScanStatus.Malicious => "Unsafe",
         ScanStatus.Scanning => "Scanning…",
-        ScanStatus.Queued => "Queued",
+        ScanStatus.Pending => "Queued",
         _ => "Scan error",
     };
 
     /// <summary>
-    /// Queued and Scanning share the amber of Suspicious; any status not listed falls to red,
+    /// Pending and Scanning share the amber of Suspicious; any status not listed falls to red,
     /// matching "Scan error" in ScanText.
     /// </summary>
     public IBrush ScanBrush => Mod.ScanStatus switch
     {
-        ScanStatus.Safe => new SolidColorBrush(Color.Parse("#22C55E")),
-        ScanStatus.Suspicious or ScanStatus.Queued or ScanStatus.Scanning => new SolidColorBrush(Color.Parse("#F59E0B")),
+        ScanStatus.Clean => new SolidColorBrush(Color.Parse("#22C55E")),
+        ScanStatus.Suspicious or ScanStatus.Pending or ScanStatus.Scanning => new SolidColorBrush(Color.Parse("#F59E0B")),
         _ => new SolidColorBrush(Color.Parse("#EF4444")),
     };
 
@@ -135,7 +135,7 @@ public partial class ModListItemViewModel : ViewModelBase
             return;
         }
 
-        // Installing: gate on safety. Block = refuse outright; Caution = explicit consent.
+        // Installing: gate on safety. Block = refuse outright; Confirm = explicit consent.
         var verdict = InstallSafety.Evaluate(Mod.ScanStatus);
         // Block refuses without touching Busy, so nothing is queued and the card state is
         // unchanged.
@@ -145,9 +145,9 @@ public partial class ModListItemViewModel : ViewModelBase
             return;
         }
 
-        if (verdict.Decision == InstallDecision.Caution)
+        if (verdict.Decision == InstallDecision.Confirm)
         {
-            // Caution asks the user and is the only path that awaits before Busy is set, so the
+            // Confirm asks the user and is the only path that awaits before Busy is set, so the
             // button stays enabled during the dialog.
             var proceed = await _confirm.ConfirmAsync(
                 $"Install “{Mod.Name}”?",
