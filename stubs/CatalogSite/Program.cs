@@ -4,7 +4,8 @@
 // and the newest app build. Mods come from data/catalog.json and their files from
 // data/mods/{slug}/{version}/{fileName}; sizes and SHA-256 digests are computed from those bytes,
 // again whenever catalog.json changes.
-// Run: dotnet run --project stubs/CatalogSite -- --data stubs/CatalogSite/data --urls http://127.0.0.1:5080
+// Run: dotnet run --project stubs/CatalogSite -- --data <absolute path of a data folder> --urls http://127.0.0.1:5080
+// [--download-delay <seconds>]
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.FileProviders;
@@ -26,8 +27,13 @@ public static class CatalogSite
             catalog.Mods().FirstOrDefault(m => (string?)m!["slug"] == slug) is { } mod
                 ? Results.Text(mod.ToJsonString(), "application/json")
                 : Results.NotFound());
-        app.MapGet("/download/{fileId:guid}", (Guid fileId) =>
-            catalog.FilePath(fileId) is { } path ? Results.File(path, "application/octet-stream", Path.GetFileName(path)) : Results.NotFound());
+        // --download-delay <seconds> holds each download back, like a slow network, so a job can be cancelled.
+        TimeSpan downloadDelay = TimeSpan.FromSeconds(builder.Configuration.GetValue("download-delay", 0.0));
+        app.MapGet("/download/{fileId:guid}", async (Guid fileId, CancellationToken aborted) =>
+        {
+            await Task.Delay(downloadDelay, aborted);
+            return catalog.FilePath(fileId) is { } path ? Results.File(path, "application/octet-stream", Path.GetFileName(path)) : Results.NotFound();
+        });
         app.MapGet("/api/v1/app/latest", () => Results.Text(catalog.App().ToJsonString(), "application/json"));
         app.UseStaticFiles(new StaticFileOptions
         {
