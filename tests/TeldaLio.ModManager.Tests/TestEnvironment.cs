@@ -21,7 +21,8 @@ public sealed class TestSite : IAsyncDisposable
     public Uri BaseAddress => new(_app.Urls.First() + "/");
 
     /// <param name="prepare">Changes the data before the site reads it.</param>
-    public static async Task<TestSite> StartAsync(Action<string>? prepare = null)
+    /// <param name="args">More site options, such as --download-delay.</param>
+    public static async Task<TestSite> StartAsync(Action<string>? prepare = null, params string[] args)
     {
         string source = Path.Combine(AppContext.BaseDirectory, "data");
         string data = Directory.CreateTempSubdirectory("jimm-site-").FullName;
@@ -33,7 +34,7 @@ public sealed class TestSite : IAsyncDisposable
         }
         prepare?.Invoke(data);
 
-        WebApplication app = CatalogSite.Build(["--data", data, "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"]);
+        WebApplication app = CatalogSite.Build(["--data", data, "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning", .. args]);
         await app.StartAsync();
         return new TestSite(app, data);
     }
