@@ -33,8 +33,8 @@ public sealed class SelfUpdateService
             LatestBuild? latest = await _http.GetFromJsonAsync<LatestBuild>("api/v1/app/latest", JsonSerializerOptions.Web, ct);
             string running = typeof(SelfUpdateService).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
             if (latest is { Version: not null, Url: not null }
-                && SemanticVersion.TryParse(latest.Version, out SemanticVersion newest)
-                && SemanticVersion.TryParse(running, out SemanticVersion current)
+                && SemanticVersion.TryParse(latest.Version, out SemanticVersion? newest)
+                && SemanticVersion.TryParse(running, out SemanticVersion? current)
                 && newest.CompareTo(current) > 0)
             {
                 return new SelfUpdateStatus(true, latest.Version, latest.Url);

@@ -1,3 +1,5 @@
+using System.Diagnostics.CodeAnalysis;
+
 namespace TeldaLio.ModManager.Core.Install;
 
 /// <summary>
@@ -18,9 +20,9 @@ public sealed class SemanticVersion : IComparable<SemanticVersion>
     }
 
     /// <summary>Parses "1.2", "1.3.0" or "1.3.0-beta"; build metadata after '+' is ignored.</summary>
-    public static bool TryParse(string? text, out SemanticVersion version)
+    public static bool TryParse(string? text, [NotNullWhen(true)] out SemanticVersion? version)
     {
-        version = null!;
+        version = null;
         if (string.IsNullOrWhiteSpace(text)) return false;
 
         string trimmed = text.Trim();

@@ -32,11 +32,11 @@ public sealed class UpdateChecker : IUpdateChecker
         {
             // Mods gone from the catalog, or whose installed version does not parse, are skipped.
             if (!index.TryGetValue(mod.Slug, out CatalogMod? entry)
-                || !SemanticVersion.TryParse(mod.Version, out SemanticVersion current))
+                || !SemanticVersion.TryParse(mod.Version, out SemanticVersion? current))
                 continue;
 
             List<SemanticVersion> newer = entry.Versions
-                .Select(v => SemanticVersion.TryParse(v.Version, out SemanticVersion sv) ? sv : null)
+                .Select(v => SemanticVersion.TryParse(v.Version, out SemanticVersion? sv) ? sv : null)
                 .OfType<SemanticVersion>()
                 .Where(v => v.CompareTo(current) > 0)
                 .Order()
