@@ -32,7 +32,7 @@ public sealed class JsonManifestStore : IManifestStore
     }
 
     public async Task<InstalledMod?> GetAsync(string slug, CancellationToken ct = default) =>
-        (await LoadAllAsync(ct)).FirstOrDefault(m => string.Equals(m.Slug, slug, StringComparison.OrdinalIgnoreCase));
+        (await LoadAllAsync(ct)).FirstOrDefault(m => SameSlug(m, slug));
 
     public Task UpsertAsync(InstalledMod mod, CancellationToken ct = default) =>
         ChangeAsync(mods => { mods.RemoveAll(m => SameSlug(m, mod.Slug)); mods.Add(mod); }, ct);
