@@ -169,9 +169,30 @@ public class AppTests
         Assert.Equal("Update available: v1.1.0", main.UpdateText);
         Assert.EndsWith(root, main.GameStatus);
         Assert.Equal("IPA: NotInstalled", main.IpaStatus);
+
+        // Update now hands the downloaded installer to the desktop's opener.
+        string log = TestOpener.Use();
+        await main.UpdateAppCommand.ExecuteAsync(null);
+        string installer = Path.Combine(Path.GetTempPath(), "TeldaLioModManager-1.1.0-setup.sh");
+        await Until(() => TestOpener.Opened(log).Contains(installer));
+
         // A site build no newer than this one is no update.
         TestSite.EditCatalog(site.DataDir, r => r["app"]!["version"] = "1.0.0");
         Assert.False((await sp.GetRequiredService<SelfUpdateService>().CheckAsync()).Available);
+    }
+
+    [Fact]
+    public async Task OpenWebsiteHandsTheModsPageToTheDesktop()
+    {
+        TestGame.LayOut();
+        await using var site = await TestSite.StartAsync();
+        using var sp = Services(site);
+        var (_, card) = await CardAsync(sp, "tilt-turn");
+        string log = TestOpener.Use();
+
+        card.OpenWebsiteCommand.Execute(null);
+
+        await Until(() => TestOpener.Opened(log).SequenceEqual(["https://teldalio.example/mods/tilt-turn"]));
     }
 
     [Fact]

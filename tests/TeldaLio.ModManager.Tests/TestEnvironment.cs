@@ -85,3 +85,24 @@ public static class TestGame
     public static string[] Files(string root) =>
         Directory.GetFiles(root, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(root, f)).Order(StringComparer.Ordinal).ToArray();
 }
+
+/// <summary>The repository's desktop-opener stand-in (stubs/bin/xdg-open), first on PATH.</summary>
+public static class TestOpener
+{
+    /// <summary>Puts stubs/bin first on PATH and returns the fresh log the stand-in appends to.</summary>
+    public static string Use()
+    {
+        string repo = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repo, "TeldaLioModManager.slnx")))
+            repo = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(repo))!;
+        string stubs = Path.Combine(repo, "stubs", "bin");
+        if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(stubs + Path.PathSeparator))
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        string log = Path.Combine(Directory.CreateTempSubdirectory("jimm-opened-").FullName, "opened.log");
+        Environment.SetEnvironmentVariable("JIMM_OPEN_LOG", log);
+        return log;
+    }
+
+    /// <summary>What the stand-in was asked to open so far.</summary>
+    public static string[] Opened(string log) => File.Exists(log) ? File.ReadAllLines(log) : [];
+}
