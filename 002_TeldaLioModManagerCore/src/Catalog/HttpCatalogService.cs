@@ -128,11 +128,15 @@ public sealed class HttpCatalogService : ICatalogService
         };
     }
 
+    /// <summary>
+    /// Only the server's own Clean verdict reads as clean: a missing status counts as not yet
+    /// scanned, and one the client enum does not know as a scan error, so both ask before install.
+    /// </summary>
     private static ScanStatus ParseScanStatus(string? status)
     {
         if (string.IsNullOrWhiteSpace(status))
-            return ScanStatus.Clean;
-        return Enum.TryParse<ScanStatus>(status, ignoreCase: true, out var s) ? s : ScanStatus.Clean;
+            return ScanStatus.Pending;
+        return Enum.TryParse<ScanStatus>(status, ignoreCase: true, out var s) ? s : ScanStatus.Error;
     }
 
     private sealed record WireIndex(IReadOnlyList<WireMod> Mods);
