@@ -97,6 +97,11 @@ public sealed class ModInstaller : IInstaller
 
                     IReadOnlyList<string> written = SafeArchiveExtractor.ExtractToDirectory(tempPath, outDir);
 
+                    // Every extracted file is recorded before any is hashed, so a cancelled or
+                    // failed hash still rolls all of them back; each digest then fills its entry.
+                    int at = placed.Count;
+                    placed.AddRange(written.Select(path => new PlacedFile(path, string.Empty)));
+
                     foreach (string path in written)
                     {
                         // Extracted files carry no catalog digest, so their hash is computed after
@@ -104,7 +109,7 @@ public sealed class ModInstaller : IInstaller
                         // download.
                         string sha = await Sha256Hasher.ComputeFileAsync(path, ct);
 
-                        placed.Add(new PlacedFile(path, sha));
+                        placed[at++] = new PlacedFile(path, sha);
                     }
 
                     continue;
@@ -144,10 +149,21 @@ public sealed class ModInstaller : IInstaller
             InstalledAt: DateTimeOffset.UtcNow);
 
         // The manifest is written only after every file is placed, so a failed install never
-        // leaves a manifest entry.
-        await _manifest.UpsertAsync(installed, ct);
-
-        CleanTempFiles(downloaded);
+        // leaves a manifest entry; if the write itself fails, the placed files are rolled back so
+        // none is left that uninstall cannot find.
+        try
+        {
+            await _manifest.UpsertAsync(installed, ct);
+        }
+        catch
+        {
+            RollBack(placed);
+            throw;
+        }
+        finally
+        {
+            CleanTempFiles(downloaded);
+        }
 
         return installed;
     }
