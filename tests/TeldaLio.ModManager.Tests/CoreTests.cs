@@ -154,6 +154,9 @@ public class CoreTests
         await ipa.PatchAsync(game);
         Assert.Equal(IpaState.Patched, await ipa.DetectAsync(game));
         Assert.True(File.Exists(Path.Combine(root, "IPA", "Backups", "Assembly-CSharp.dll")));
+        // A forced reinstall keeps the backups of the patched game's files.
+        await ipa.EnsureInstalledAsync(game, force: true);
+        Assert.Equal(IpaState.Patched, await ipa.DetectAsync(game));
         await ipa.RevertAsync(game);
         Assert.Equal(IpaState.Unpatched, await ipa.DetectAsync(game));
     }

@@ -172,7 +172,7 @@ public sealed class IpaManager : IIpaManager
         }
     }
 
-    // Clears any existing IPA install (plus its folder) so the pinned,
+    // Clears any existing IPA install (plus its folder, unless it holds backups) so the pinned,
     // hash-verified build is fetched again.
     private static void RemoveExistingIpa(TeldaLio.ModManager.Core.Game.GameInstall game)
     {
@@ -180,10 +180,11 @@ public sealed class IpaManager : IIpaManager
         TryDelete(Path.Combine(game.RootPath, "Mono.Cecil.dll"));
         try
         {
-            // Removing the whole IPA folder also removes Backups, so Detect reports Unpatched
-            // afterwards.
+            // The IPA folder is kept while it holds Backups: those are the only copies of the
+            // original game files, so a patched game stays revertable and Detect still reports
+            // Patched.
             string backups = Path.Combine(game.RootPath, "IPA");
-            if (Directory.Exists(backups))
+            if (Directory.Exists(backups) && !Directory.Exists(BackupsPath(game)))
             {
                 Directory.Delete(backups, recursive: true);
             }
