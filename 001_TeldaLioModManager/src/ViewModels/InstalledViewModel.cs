@@ -39,8 +39,7 @@ public partial class InstalledViewModel : ViewModelBase
         Loading = true;
         try
         {
-            // Clearing first means a repeated load never duplicates rows, but the page shows an
-            // empty list until every await below finishes.
+            // Clearing first means the page shows an empty list until every await below finishes.
             Items.Clear();
             var installed = await _library.GetAllAsync();
             // Catalogue and update lookups ignore slug case, so a slug differing only in case
@@ -51,6 +50,9 @@ public partial class InstalledViewModel : ViewModelBase
             var updateMap = (await _updates.CheckAsync())
                 .ToDictionary(u => u.Slug, u => u, StringComparer.OrdinalIgnoreCase);
 
+            // Cleared again after the awaits: an overlapping load may have added its rows
+            // meanwhile, and this load's rows replace them rather than join them.
+            Items.Clear();
             // Mods missing from the catalogue or without an update still get a row, with a null
             // entry or update.
             foreach (var i in installed.OrderBy(i => i.Slug))
