@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
@@ -92,9 +93,16 @@ public class AppTests
     public async Task ASuspiciousModInstallsOnlyAfterConsent()
     {
         TestGame.LayOut();
-        await using var site = await TestSite.StartAsync();
+        // No scan status, or one the app doesn't know, isn't shown as clean either.
+        await using var site = await TestSite.StartAsync(data => TestSite.EditCatalog(data, r =>
+        {
+            TestSite.Mod(r, "tilt-turn").AsObject().Remove("scanStatus");
+            TestSite.Mod(r, "voice-lag-reduce")["scanStatus"] = "Quarantined";
+        }));
         using var sp = Services(site);
-        var (_, card) = await CardAsync(sp, "modifier-unlock");
+        var (browse, card) = await CardAsync(sp, "modifier-unlock");
+        Assert.Equal([("Queued", true), ("Scan error", true)],
+            browse.Mods.Where(c => c.Mod.Slug is "tilt-turn" or "voice-lag-reduce").Select(c => (c.ScanText, c.ShowSafetyBanner)));
         var dialog = (ConfirmationService)sp.GetRequiredService<IConfirmationService>();
         var jobs = sp.GetRequiredService<DownloadManager>().Jobs;
 
@@ -153,6 +161,28 @@ public class AppTests
         Assert.False(Directory.Exists(Path.Combine(root, "Plugins")));
         downloads.ClearCompletedCommand.Execute(null);
         Assert.True(downloads.IsEmpty);
+
+        // Cancelled while its package is unpacked and hashed, a job leaves none of its files behind.
+        root = TestGame.LayOut();
+        await using var packageSite = await TestSite.StartAsync(data =>
+        {
+            string package = Path.Combine(data, "mods", "new-york-city", "0.9.0", "NewYorkCity.zip");
+            File.Delete(package);
+            using ZipArchive zip = ZipFile.Open(package, ZipArchiveMode.Create);
+            using Stream entry = zip.CreateEntry("newyork.unity3d").Open();
+            entry.Write(new byte[64 << 20]);
+        });
+        using var packageServices = Services(packageSite);
+        (_, card) = await CardAsync(packageServices, "new-york-city");
+        var jobs = packageServices.GetRequiredService<DownloadManager>().Jobs;
+        using var watcher = new FileSystemWatcher(root) { IncludeSubdirectories = true, EnableRaisingEvents = true };
+        watcher.Created += (_, _) => jobs[0].CancelCommand.Execute(null);
+
+        await card.ToggleInstallCommand.ExecuteAsync(null);
+        await Until(() => !card.Busy);
+
+        Assert.Equal(DownloadStatus.Cancelled, jobs[0].Status);
+        Assert.Equal(2, TestGame.Files(root).Length);
     }
 
     [Fact]
