@@ -1,5 +1,6 @@
 using System.Net.Http;
 using TeldaLio.ModManager.Core.Download;
+using TeldaLio.ModManager.Core.Game;
 using TeldaLio.ModManager.Core.Hashing;
 
 namespace TeldaLio.ModManager.Core.Ipa;
@@ -22,7 +23,7 @@ public sealed class IpaManager : IIpaManager
     }
 
     public Task<IpaState> DetectAsync(
-        TeldaLio.ModManager.Core.Game.GameInstall game,
+        GameInstall game,
         CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(game);
@@ -44,7 +45,7 @@ public sealed class IpaManager : IIpaManager
     }
 
     public async Task EnsureInstalledAsync(
-        TeldaLio.ModManager.Core.Game.GameInstall game,
+        GameInstall game,
         bool force = false,
         CancellationToken ct = default)
     {
@@ -96,7 +97,8 @@ public sealed class IpaManager : IIpaManager
 
             // Zip-bomb and file-count caps (512 MiB, 10000 entries) bound what the extractor
             // writes into the game folder.
-            SafeArchiveExtractor.ExtractToDirectory(tempZip, game.RootPath, 536870912L, 10000);
+            SafeArchiveExtractor.ExtractToDirectory(
+                tempZip, game.RootPath, SafeArchiveExtractor.DefaultMaxTotalBytes, SafeArchiveExtractor.DefaultMaxEntryCount);
 
             // The hash matching proves the archive is the pinned one, not that its layout puts
             // IPA.exe at the root, so this is checked after extraction.
@@ -115,17 +117,17 @@ public sealed class IpaManager : IIpaManager
     }
 
     public Task PatchAsync(
-        TeldaLio.ModManager.Core.Game.GameInstall game,
+        GameInstall game,
         CancellationToken ct = default) =>
         RunIpaAsync(game, revert: false, ct);
 
     public Task RevertAsync(
-        TeldaLio.ModManager.Core.Game.GameInstall game,
+        GameInstall game,
         CancellationToken ct = default) =>
         RunIpaAsync(game, revert: true, ct);
 
     private async Task RunIpaAsync(
-        TeldaLio.ModManager.Core.Game.GameInstall game,
+        GameInstall game,
         bool revert,
         CancellationToken ct)
     {
@@ -174,7 +176,7 @@ public sealed class IpaManager : IIpaManager
 
     // Clears any existing IPA install (plus its folder, unless it holds backups) so the pinned,
     // hash-verified build is fetched again.
-    private static void RemoveExistingIpa(TeldaLio.ModManager.Core.Game.GameInstall game)
+    private static void RemoveExistingIpa(GameInstall game)
     {
         TryDelete(IpaExePath(game));
         TryDelete(Path.Combine(game.RootPath, "Mono.Cecil.dll"));
@@ -183,10 +185,10 @@ public sealed class IpaManager : IIpaManager
             // The IPA folder is kept while it holds Backups: those are the only copies of the
             // original game files, so a patched game stays revertable and Detect still reports
             // Patched.
-            string backups = Path.Combine(game.RootPath, "IPA");
-            if (Directory.Exists(backups) && !Directory.Exists(BackupsPath(game)))
+            string ipaFolder = Path.Combine(game.RootPath, "IPA");
+            if (Directory.Exists(ipaFolder) && !Directory.Exists(BackupsPath(game)))
             {
-                Directory.Delete(backups, recursive: true);
+                Directory.Delete(ipaFolder, recursive: true);
             }
         }
         catch
@@ -195,10 +197,10 @@ public sealed class IpaManager : IIpaManager
         }
     }
 
-    private static string IpaExePath(TeldaLio.ModManager.Core.Game.GameInstall game) =>
+    private static string IpaExePath(GameInstall game) =>
         Path.Combine(game.RootPath, "IPA.exe");
 
-    private static string BackupsPath(TeldaLio.ModManager.Core.Game.GameInstall game) =>
+    private static string BackupsPath(GameInstall game) =>
         Path.Combine(game.RootPath, "IPA", "Backups");
 
     private static void TryDelete(string path)
