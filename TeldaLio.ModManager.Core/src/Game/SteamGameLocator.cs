@@ -91,7 +91,7 @@ public sealed class SteamGameLocator : IGameLocator
             {
                 // The file name carries the Steam app id, so only this game's manifest is read in
                 // each library.
-                string acf = Path.Combine(library, "steamapps", "appmanifest_587220.acf");
+                string acf = Path.Combine(library, "steamapps", $"appmanifest_{IGameLocator.SteamAppId}.acf");
                 if (!File.Exists(acf))
                     continue;
 
