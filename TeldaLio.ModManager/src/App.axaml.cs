@@ -3,8 +3,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Microsoft.Extensions.DependencyInjection;
 using TeldaLio.ModManager.Services;
-using IConfirmationService = TeldaLio.ModManager.Services.IConfirmationService;
-using ConfirmationService = TeldaLio.ModManager.Services.ConfirmationService;
 using TeldaLio.ModManager.Core;
 using TeldaLio.ModManager.Core.Catalog;
 using TeldaLio.ModManager.Core.DependencyInjection;

@@ -38,7 +38,7 @@ public sealed class HttpDownloader : IDownloader
 
             response.EnsureSuccessStatusCode();
 
-            await using (System.IO.Stream source = await response.Content.ReadAsStreamAsync(ct))
+            await using (Stream source = await response.Content.ReadAsStreamAsync(ct))
             await using (FileStream destination = new(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 // The streams are closed before hashing so the whole file is flushed and can be

@@ -77,7 +77,7 @@ public partial class ModListItemViewModel : ViewModelBase
     /// An empty or null name shows "?" instead of indexing the first character.
     /// </summary>
     public string Initial => string.IsNullOrEmpty(Mod.Name) ? "?" : Mod.Name[..1].ToUpperInvariant();
-    public System.Collections.Generic.IReadOnlyList<CatalogVersion> Versions => Mod.Versions;
+    public IReadOnlyList<CatalogVersion> Versions => Mod.Versions;
 
     public string ScanText => Mod.ScanStatus switch
     {
