@@ -9,7 +9,7 @@ public sealed class KiotaCatalogService : ICatalogService
     /// Both members throw synchronously rather than returning a faulted task, so the exception
     /// surfaces at the call site before any await.
     /// </summary>
-    private const string NotWired = "CatalogService is not wired yet. Generate the Kiota client from /openapi/v1.json and map its DTOs to CatalogMod. See .claude/design/mod-manager-client.md (CatalogService) + spike #1.";
+    private const string NotWired = "CatalogService is not wired yet. Generate the Kiota client from /openapi/v1.json and map its DTOs to CatalogMod.";
 
     public Task<IReadOnlyList<CatalogMod>> GetIndexAsync(CancellationToken ct = default)
         => throw new NotImplementedException(NotWired);
