@@ -3,7 +3,7 @@ using TeldaLio.ModManager.Core.Game;
 
 namespace TeldaLio.ModManager.Core.Install;
 
-/// <summary>Where an InstalledFile lives: <see cref="Plugins"/> = BepInEx/plugins;
+/// <summary>Where a <see cref="CatalogFile"/> lives: <see cref="Plugins"/> = &lt;GameRoot&gt;/Plugins;
 /// <see cref="StreamingAssets"/> = &lt;GameRoot&gt;/Jet Island_Data/StreamingAssets
 /// (maps/bundles); <see cref="GameRoot"/> = the game root; <see cref="Unspecified"/> = not tagged.</summary>
 public enum InstallTarget
@@ -12,7 +12,7 @@ public enum InstallTarget
     /// Unspecified is first so a default-initialised value reads as untagged, not as Plugins.
     /// </summary>
     Unspecified, // not tagged
-    Plugins,     // <GameRoot>/BepInEx/plugins
+    Plugins,     // <GameRoot>/Plugins
     StreamingAssets, // <GameRoot>/Jet Island_Data/StreamingAssets
     GameRoot,
 }
