@@ -55,11 +55,11 @@ public partial class InstalledViewModel : ViewModelBase
             Items.Clear();
             // Mods missing from the catalogue or without an update still get a row, with a null
             // entry or update.
-            foreach (var i in installed.OrderBy(i => i.Slug))
+            foreach (var mod in installed.OrderBy(m => m.Slug))
             {
-                index.TryGetValue(i.Slug, out var entry);
-                updateMap.TryGetValue(i.Slug, out var update);
-                Items.Add(new InstalledItemViewModel(i, entry, update, _library, _toasts, this));
+                index.TryGetValue(mod.Slug, out var entry);
+                updateMap.TryGetValue(mod.Slug, out var update);
+                Items.Add(new InstalledItemViewModel(mod, entry, update, _library, _toasts, this));
             }
             // IsEmpty starts true and is only set on a completed load, so a failed load leaves the
             // previous value.

@@ -112,12 +112,12 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private async Task CheckForUpdateAsync()
     {
-        var st = await _selfUpdate.CheckAsync();
-        if (!st.Available) return;
+        var status = await _selfUpdate.CheckAsync();
+        if (!status.Available) return;
         // The URL is stored before UpdateAvailable is raised, so the update command has a target
         // once it is offered.
-        _updateUrl = st.Url;
-        UpdateText = $"Update available: v{st.Latest}";
+        _updateUrl = status.Url;
+        UpdateText = $"Update available: v{status.Latest}";
         UpdateAvailable = true;
     }
 }
